@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 using System.Runtime.CompilerServices;
-using Rg.Plugins.Popup.Extensions;
 namespace BelvaVan
 {
 	public class A1a_AppInfoPage : ContentPage {

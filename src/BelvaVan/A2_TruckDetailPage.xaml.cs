@@ -107,9 +107,9 @@ namespace BelvaVan
                 _navigating = true;
                 CPGlobals.Click();
                 var pages = Navigation.NavigationStack;
-                if (pages[pages.Count - 1].GetType() != typeof(A2b_TruckInfoPage))
+                if (pages[pages.Count - 1].GetType() != typeof(A2a_TruckInfoPage))
                 {
-                    Navigation.PushAsync(new A2b_TruckInfoPage(_truck));
+                    Navigation.PushAsync(new A2a_TruckInfoPage(_truck));
                 }
                 _navigating = false;
             }

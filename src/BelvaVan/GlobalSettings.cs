@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
 using Acr.UserDialogs;
-using Android.Util;
 using Android.Media;
 using Android.Views;
 using Plugin.CurrentActivity;

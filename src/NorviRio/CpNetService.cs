@@ -3,7 +3,6 @@ using Android.OS;
 using Plugin.DeviceInfo;
 using System;
 using System.Net.Sockets;
-using System.Net;
 using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,0 +1,10 @@
+namespace BelvaVan
+{
+    /// <summary>
+    /// A stored row with an integer key; BaseDatabase reads and writes rows through it.
+    /// </summary>
+    public interface IHasId
+    {
+        int Id { get; set; }
+    }
+}

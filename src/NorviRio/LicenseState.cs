@@ -1,0 +1,12 @@
+namespace NorviRio
+{
+    public enum LicenseState
+    {
+        NoConnection,
+        NotChecked,
+        Authorized,
+        PreRegistered,
+        NoLicense,
+        Error
+    }
+}
