@@ -1,0 +1,24 @@
+// The headless host: starts the app as the phone would and prints what its first screen shows.
+using System;
+using System.Collections;
+using BelvaVan;
+using Xamarin.Forms;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            App app = HeadlessPlatform.StartApp();
+            var page = ((NavigationPage)app.MainPage).CurrentPage;
+            var list = page.FindByName<ListView>("truckList");
+            foreach (DisplayGroup group in (IEnumerable)list.ItemsSource)
+            {
+                Console.WriteLine(group.SectionName);
+                foreach (Truck truck in group)
+                    Console.WriteLine("  " + truck.TruckNo + "\t" + truck.TruckName + "\t" + truck.BayStr);
+            }
+        }
+    }
+}
