@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 
 
@@ -19,6 +20,33 @@ namespace BelvaVan
         /// Snapshot taken at construction, which CancelChanges writes back.
         /// </summary>
         public Truck _originalValues;
+
+        /// <summary>
+        /// The rows of the info list: a label and the truck's display value for each.
+        /// </summary>
+        public List<CodeNamePair> PropertyList
+        {
+            get
+            {
+                var list = new List<CodeNamePair>();
+                void add(string label, string value) => list.Add(new CodeNamePair { Code = label, DisplayName = value });
+                add("Truck #", _truck.TruckNo);
+                add("Name", _truck.TruckName);
+                add("Bay", _truck.BayStr);
+                add("Scheduled", _truck.SchedDateStr);
+                add("Shipped", _truck.ShipDateStr);
+                add("Arrival Date", _truck.ArriveDateStr);
+                add("Arrival Time", _truck.ArriveTimeStr);
+                add("Truck Co.", _truck.TruckCo);
+                add("Driver", _truck.Driver);
+                add("Instructions", _truck.Instructions);
+                add("Loader", _truck.Loader);
+                add("Load Start", _truck.StartLoadTimeStr);
+                add("Load Stop", _truck.StopLoadTimeStr);
+                add("Load Notes", _truck.LoadNotes);
+                return list;
+            }
+        }
 
         public A2a_TruckInfoPageViewModel(Truck truck)
         {

@@ -573,7 +573,7 @@ namespace BelvaVan
 						}
 						try
 						{
-							t.ArriveTime = (TimeSpan)(dr[colArrivTime]);
+							t.ArriveTime = ((DateTime)(dr[colArrivTime])).TimeOfDay;
 						}
 						catch
 						{

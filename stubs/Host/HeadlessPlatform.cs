@@ -33,6 +33,8 @@ namespace Host
                 DependencyService.Register<IKeyboardHelper, KeyboardHelper>();
                 _initialized = true;
             }
+            // The phone's personal folder always exists; here it is made under HOME.
+            Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
             var app = new App();
             Application.Current = app;
             if (app.MainPage is NavigationPage navigation)
