@@ -35,10 +35,13 @@ namespace AppTests
             Environment.SetEnvironmentVariable("HOME", Home);
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            File.Delete(Path.Combine(Home, "preferences.txt"));
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "preferences.txt"));
             Connectivity.NetworkAccess = NetworkAccess.Internet;
             if (CPGlobals.CPServer != null)
             {
+                // The order page is one instance for the whole app; off the page stack it can
+                // join the next test's app.
+                ((NavigationPage)Application.Current.MainPage).PopToRootAsync();
                 CPGlobals.CPServer.StopTransaction();
                 CPGlobals.CPServer.Reset();
                 Repository.TruckDB.Clear();
