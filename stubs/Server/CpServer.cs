@@ -61,7 +61,7 @@ namespace Server
             {
                 // The listener was stopped.
             }
-            catch (ObjectDisposedException)
+            catch (InvalidOperationException)
             {
             }
         }
