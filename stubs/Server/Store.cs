@@ -67,6 +67,9 @@ namespace Server
                 throw new InvalidOperationException(raw.sqlite3_errmsg(db).utf8_to_string());
             using (stmt)
             {
+                // The first step prepares the statement again if another connection changed the
+                // schema, so the columns are read after it.
+                int rc = raw.sqlite3_step(stmt);
                 int count = raw.sqlite3_column_count(stmt);
                 Rows rows = null;
                 if (count > 0)
@@ -77,8 +80,7 @@ namespace Server
                         Types = Enumerable.Range(0, count).Select(i => raw.sqlite3_column_decltype(stmt, i).utf8_to_string() ?? "").ToArray()
                     };
                 }
-                int rc;
-                while ((rc = raw.sqlite3_step(stmt)) == raw.SQLITE_ROW)
+                for (; rc == raw.SQLITE_ROW; rc = raw.sqlite3_step(stmt))
                 {
                     rows.Values.Add(Enumerable.Range(0, count)
                         .Select(i => answerValue(rows.Names[i], raw.sqlite3_column_text(stmt, i).utf8_to_string()))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -40,8 +41,10 @@ namespace AppTests
             if (CPGlobals.CPServer != null)
             {
                 // The order page is one instance for the whole app; off the page stack it can
-                // join the next test's app.
+                // join the next test's app. Its line cells save their line when they are unbound,
+                // so they are unbound here, before the store they came from is cleared.
                 ((NavigationPage)Application.Current.MainPage).PopToRootAsync();
+                A3_OrderDetailPage.GetOrderDetailPage(new Order());
                 CPGlobals.CPServer.StopTransaction();
                 CPGlobals.CPServer.Reset();
                 Repository.TruckDB.Clear();
@@ -58,6 +61,27 @@ namespace AppTests
         public static void Answer(string answers) => Console.SetIn(new StringReader(answers));
 
         public static Page Current(App app) => ((NavigationPage)app.MainPage).CurrentPage;
+
+        /// <summary>Leaves the current page and comes back to it, as the phone does on return.</summary>
+        public static void Reappear(App app)
+        {
+            Current(app).SendDisappearing();
+            Current(app).SendAppearing();
+        }
+
+        public static ListView TruckList(App app) => Current(app).FindByName<ListView>("truckList");
+
+        /// <summary>The truck list as shown: each group heading, then its trucks' number, name and bay.</summary>
+        public static string[] Shown(App app) =>
+            ((IEnumerable)TruckList(app).ItemsSource).Cast<DisplayGroup>()
+                .SelectMany(g => new[] { g.SectionName }.Concat(g.Select(t => t.TruckNo + "|" + t.TruckName + "|" + t.BayStr)))
+                .ToArray();
+
+        public static SettingsPage OpenSettings(App app)
+        {
+            Tap(Current(app), "SettingsButton");
+            return Assert.IsType<SettingsPage>(Current(app));
+        }
 
         public static void Tap(Page page, string name)
         {
@@ -83,8 +107,13 @@ namespace AppTests
 
         public static void TapRow(ListView list, int group, int index) => list.NotifyRowTapped(group, index, null);
 
-        public static Cell CellAt(ListView list, int index) =>
-            ((ITemplatedItemsView<Cell>)list).TemplatedItems[index];
+        /// <summary>The cell of a row; like a platform's list, it asks for the count first.</summary>
+        public static Cell CellAt(ListView list, int index)
+        {
+            var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+            Assert.InRange(index, 0, cells.Count - 1);
+            return cells[index];
+        }
 
         public static void WaitFor(Func<bool> condition, string what)
         {

@@ -29,16 +29,11 @@ namespace AppTests
             return order;
         }
 
-        static string[] Shown(Page listPage) =>
-            ((IEnumerable)listPage.FindByName<ListView>("truckList").ItemsSource).Cast<DisplayGroup>()
-                .SelectMany(g => new[] { g.SectionName }.Concat(g.Select(t => t.TruckNo + "|" + t.TruckName + "|" + t.BayStr)))
-                .ToArray();
-
         [Fact]
         public void Start_ShowsNoDataThenTrucksGroupedByScheduledDay()
         {
             App app = Start();
-            Assert.Equal(new[] { "No Data", "|none|" }, Shown(Current(app)));
+            Assert.Equal(new[] { "No Data", "|none|" }, Shown(app));
 
             LocalTruck("2", "Second", new DateTime(2026, 12, 15));
             LocalTruck("1", "First", new DateTime(2026, 12, 14));
@@ -46,15 +41,7 @@ namespace AppTests
             Current(app).SendDisappearing();
             Current(app).SendAppearing();
             Assert.Equal(new[] { "Monday, December 14", "1|First|B1", "3|Third|B3", "Tuesday, December 15", "2|Second|B2" },
-                Shown(Current(app)));
-        }
-
-        static ListView TruckList(App app) => Current(app).FindByName<ListView>("truckList");
-
-        static void Reappear(App app)
-        {
-            Current(app).SendDisappearing();
-            Current(app).SendAppearing();
+                Shown(app));
         }
 
         [Fact]
@@ -73,12 +60,6 @@ namespace AppTests
 
             Find<ImageButton>(page).SendClicked();
             Assert.IsType<A1_TruckListPage>(Current(app));
-        }
-
-        static SettingsPage OpenSettings(App app)
-        {
-            Tap(Current(app), "SettingsButton");
-            return Assert.IsType<SettingsPage>(Current(app));
         }
 
         static ExtendedEntryField[] Entries(Page page) => Descendants(page).OfType<ExtendedEntryField>().ToArray();

@@ -14,12 +14,6 @@ namespace AppTests
     /// <summary>The app against the server stand-in: connecting, the licence, the protocol calls.</summary>
     public class ServerTests
     {
-        static SettingsPage OpenSettings(App app)
-        {
-            Tap(Current(app), "SettingsButton");
-            return Assert.IsType<SettingsPage>(Current(app));
-        }
-
         static void TestConnection(SettingsPage page) => Find<Button>(page, b => b.Text == "Test Connection").SendClicked();
 
         [Fact]
@@ -57,8 +51,7 @@ namespace AppTests
             App app = Start();
             Repository.TruckDB.SaveTruck(new Truck { TruckNo = "L1", TruckName = "Local", SchedDate = DateTime.Today });
             UseServer(server);
-            Current(app).SendDisappearing();
-            Current(app).SendAppearing();
+            Reappear(app);
 
             Assert.False(Current(app).FindByName<ImageButton>("DownloadButton").IsEnabled);
             Assert.Equal(-22, CPGlobals.CPServer.CanConnect());
