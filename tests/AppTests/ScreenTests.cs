@@ -45,6 +45,24 @@ namespace AppTests
         }
 
         [Fact]
+        public void Start_OnAScreenWiderThan720ScalesTheFonts()
+        {
+            Xamarin.Essentials.DeviceDisplay.MainDisplayInfo = new Xamarin.Essentials.DisplayInfo(1080);
+            try
+            {
+                App app = Start();
+                Assert.Equal(("Large", 24.0, 48.0, (short)48), (CPGlobals.DisplayType, (double)app.Resources["LgFontSize"],
+                    (double)app.Resources["StdRowHeight"], (short)app.Resources["LgRowHeight"]));
+            }
+            finally
+            {
+                Xamarin.Essentials.DeviceDisplay.MainDisplayInfo = new Xamarin.Essentials.DisplayInfo(720);
+            }
+            App small = Start();
+            Assert.Equal(("Small", 20.0), (CPGlobals.DisplayType, (double)small.Resources["LgFontSize"]));
+        }
+
+        [Fact]
         public void HelpButton_ShowsTheSixSampleTrucksWithTheirNotes()
         {
             App app = Start();
