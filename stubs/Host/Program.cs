@@ -1,4 +1,4 @@
-// The headless host: starts the app as the phone would and prints what its first screen shows.
+// Stand-in for the phone starting the app (see HeadlessPlatform): prints what its first screen shows.
 using System;
 using System.Collections;
 using BelvaVan;
