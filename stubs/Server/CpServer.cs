@@ -1,4 +1,5 @@
-// Stand-in for the company server: the protocol of ../shared/PROTOCOL.md over loopback TCP.
+// Stand-in for the company server: the protocol that src/NorviRio speaks (CPConnection, Packet,
+// PacketParser) over loopback TCP.
 // Requests are "CPNT", a function id, a payload length, a compression flag and the payload;
 // answers are a payload length, a flags byte (1 compressed, 2 error) and the payload.
 using System;
