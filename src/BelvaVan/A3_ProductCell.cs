@@ -220,6 +220,7 @@ namespace BelvaVan
                 IntNotesEntry.Placeholder = "Add a Note";
                 // Internal notes are capped at 200 characters in the editor.
                 IntNotesEntry.MaxLength = 200;
+                IntNotesEntry.Unfocused += OnNotesUnfocused;
                 // Both bindings are created only for unlocked rows, so the negated IsLocked is
                 // true here when the cell is built.
                 IntNotesEntry.SetBinding(Editor.IsEnabledProperty, new Binding("IsLocked", BindingMode.TwoWay, new BooleanNegationConverter()));
@@ -364,6 +365,15 @@ namespace BelvaVan
         /// before a binding context is set.
         /// </summary>
         public void OnDoneChange(object sender, ToggledEventArgs e)
+        {
+            if (CellItem != null)
+                Repository.OrderItemDB.SaveOrderItem(CellItem);
+        }
+
+        /// <summary>
+        /// Saves the whole item when the loader leaves the internal notes editor.
+        /// </summary>
+        public void OnNotesUnfocused(object sender, FocusEventArgs e)
         {
             if (CellItem != null)
                 Repository.OrderItemDB.SaveOrderItem(CellItem);

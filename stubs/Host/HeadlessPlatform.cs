@@ -3,6 +3,7 @@
 // Appearing and Disappearing calls a platform makes as pages are pushed and popped. Nothing is
 // drawn; there is one UI thread, the caller's, so work sent to the main thread runs at once.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -57,8 +58,31 @@ namespace Host
 
         class KeyboardHelper : IKeyboardHelper
         {
+            /// <summary>
+            /// Hiding the keyboard takes the focus off the focused element of the current page, as
+            /// the platform does; the element then raises Unfocused.
+            /// </summary>
             public void HideKeyboard()
             {
+                Page page = Application.Current.MainPage;
+                if (page is NavigationPage navigation)
+                    page = navigation.CurrentPage;
+                VisualElement focused = Elements(page).OfType<VisualElement>().FirstOrDefault(e => e.IsFocused);
+                ((IVisualElementController)focused)?.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+            }
+
+            /// <summary>An element's logical descendants; a ListView's cells are not among its logical children.</summary>
+            static IEnumerable<Element> Elements(Element parent)
+            {
+                IEnumerable<Element> children = ((IElementController)parent).LogicalChildren;
+                if (parent is ListView list)
+                    children = children.Concat(((ITemplatedItemsView<Cell>)list).TemplatedItems);
+                foreach (Element child in children)
+                {
+                    yield return child;
+                    foreach (Element inner in Elements(child))
+                        yield return inner;
+                }
             }
         }
 

@@ -184,11 +184,20 @@ namespace AppTests
             Download(app, server);
             OrderItem widget = Line(11);
             widget.Qty = 6;
-            widget.InternalNotes = "Left one";
             widget.IsComplete = true;
             Repository.OrderItemDB.SaveOrderItem(widget);
 
             A2_TruckDetailPage page = OpenTruck(app, "T1");
+            // The note is typed in the line's editor; Back hides the keyboard, which takes the
+            // focus off the editor, and that saves the line.
+            A3_OrderDetailPage order = OpenOrder(app, page, 0);
+            var cells = ((ITemplatedItemsView<Cell>)order.FindByName<ListView>("OrderItemListView")).TemplatedItems;
+            Editor note = Find<Editor>(cells.Cast<A3_ProductCell>().First(c => c.CellItem.Linenumber == 11).View);
+            ((IVisualElementController)note).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+            note.Text = "Left one";
+            Tap(order, "BackButton");
+            Assert.Equal("Left one", Line(11).InternalNotes);
+
             OpenTransactionBehindLicence(server);
             Press(page, "GoUpload", "yes");
             WaitFor(() => Local("T1").TruckState == TruckStates.LoadingNone, "the check-in");
