@@ -101,10 +101,11 @@ namespace BelvaVan
             }
             else
             {
-                // Clears the labels when the cell has no order bound.
-                LoadNoLabel.Text = "";
-                ShipToLabel.Text = "";
-                OrdernoLabel.Text = "";
+                // Clears the labels when the cell has no order bound; ClearValue keeps their
+                // bindings, so a reused cell shows its next order.
+                LoadNoLabel.ClearValue(Label.TextProperty);
+                ShipToLabel.ClearValue(Label.TextProperty);
+                OrdernoLabel.ClearValue(Label.TextProperty);
 
             }
         }

@@ -24,11 +24,13 @@ namespace BelvaVan
 			}
 		}
 
+		// The popup is shown on the UI thread and this thread waits for the answer, so it is for
+		// callers off the UI thread; a UI event handler awaits GetNewQuantityAsync instead.
 		public static string GetNewQuantity(string defvalue)
 		{
 			string ret = defvalue;
 
-			ret = Task.Run(() => GetNewQuantityAsync(defvalue)).Result;
+			ret = Device.InvokeOnMainThreadAsync(() => GetNewQuantityAsync(defvalue)).Result;
 
 			return ret;
 		}
@@ -85,7 +87,8 @@ namespace BelvaVan
 			// Returned as typed, with no numeric check, so it may be empty.
 			string retvalue = _popup.QtyEntry.Text;
 
-			_taskCompletionSource.SetResult(retvalue);
+			// A second tap or back press before the popup closes finds the answer already given.
+			_taskCompletionSource?.TrySetResult(retvalue);
 			_taskCompletionSource = null;
 
 			// Indicate we have processed the keypress already
@@ -101,15 +104,15 @@ namespace BelvaVan
 		{
 			// Beware if called before construct...
 			if (_popup == null)
-				_taskCompletionSource.SetResult(null);
+				_taskCompletionSource?.TrySetResult(null);
 			else
-				_taskCompletionSource.SetResult(_popup._defaultvalue);
+				_taskCompletionSource?.TrySetResult(_popup._defaultvalue);
 		}
 
 		protected override bool OnBackgroundClicked()
 		{
 			// Null tells the caller the popup was dismissed without a choice.
-			_taskCompletionSource.SetResult(null);
+			_taskCompletionSource?.TrySetResult(null);
 
 			// Set to true if you do not want popup to close on background tap
 			return false;

@@ -77,10 +77,6 @@ namespace BelvaVan
                 biggerFontSize = fontSize * 1.2;
                 Application.Current.Resources["SmallFontSize"] = biggerFontSize;
 
-                fontSize = (double)Application.Current.Resources["StdFontSize"];
-                biggerFontSize = fontSize * 1.2;
-                Application.Current.Resources["StdFontSize"] = biggerFontSize;
-
                 fontSize = (double)Application.Current.Resources["FocusedFontSize"];
                 biggerFontSize = fontSize * 1.2;
                 Application.Current.Resources["FocusedFontSize"] = biggerFontSize;
@@ -91,9 +87,9 @@ namespace BelvaVan
                 Application.Current.Resources["StdRowHeight"] = biggerRowHeight;
 
                 // Each unbox must match its XAML type: LgRowHeight is x:Int16, and unboxing it as
-                // double would throw InvalidCastException.
+                // double would throw InvalidCastException. LgRowHeight 75 becomes 90.
                 short annualRowHeight = (short)Application.Current.Resources["LgRowHeight"];
-                short biggerAnnualRowHeight = Convert.ToInt16(biggerRowHeight);
+                short biggerAnnualRowHeight = Convert.ToInt16(annualRowHeight * 1.2);
                 Application.Current.Resources["LgRowHeight"] = biggerAnnualRowHeight;
 
                 CPGlobals.DisplayType = "Large";

@@ -70,7 +70,7 @@ namespace BelvaVan
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return ((Color)value).ToString();
+            return ((Color)value).ToHex();
         }
     }
   }

@@ -51,8 +51,8 @@ namespace AppTests
             try
             {
                 App app = Start();
-                Assert.Equal(("Large", 24.0, 48.0, (short)48), (CPGlobals.DisplayType, (double)app.Resources["LgFontSize"],
-                    (double)app.Resources["StdRowHeight"], (short)app.Resources["LgRowHeight"]));
+                Assert.Equal(("Large", 24.0, 14 * 1.2, 48.0, (short)90), (CPGlobals.DisplayType, (double)app.Resources["LgFontSize"],
+                    (double)app.Resources["StdFontSize"], (double)app.Resources["StdRowHeight"], (short)app.Resources["LgRowHeight"]));
             }
             finally
             {
@@ -157,6 +157,9 @@ namespace AppTests
             Assert.True(test.IsEnabled);
             Assert.Equal(Color.FromHex("#82DF43"), addressLabel.TextColor);
             Assert.Equal(FontAttributes.None, addressLabel.FontAttributes);
+            // A colour written back reads as the same colour.
+            var colours = new StringToColorConverter();
+            Assert.Equal(addressLabel.TextColor, colours.Convert(colours.ConvertBack(addressLabel.TextColor, typeof(string), null, null), typeof(Color), null, null));
 
             // The address must be a dotted quad of bytes, the port 6000 or above, and the rest
             // not empty.
@@ -195,6 +198,11 @@ namespace AppTests
             Assert.Equal(new[] { "O1", "O2" }, vm.OrderList.Select(o => o.Orderno));
             Assert.True(vm.ShowLoadNotes);
             Assert.Equal("Load 7", vm.LoadNotes);
+            // The list unbinds a row's cell and binds it to another order.
+            var cell = (A2_OrderCell)CellAt(detail.FindByName<ListView>("OrderListView"), 0);
+            cell.BindingContext = null;
+            cell.BindingContext = vm.OrderList[1];
+            Assert.Contains(Descendants(cell.View).OfType<Label>(), l => l.Text == "O2");
 
             Tap(detail, "InfoButton");
             var info = Assert.IsType<A2a_TruckInfoPage>(Current(app));
@@ -272,12 +280,14 @@ namespace AppTests
             Assert.Equal("5", popup.FindByName<Entry>("QtyEntry").Text);
             popup.FindByName<Entry>("QtyEntry").Text = "12";
             Tap(popup, "SaveButton");
+            Tap(popup, "SaveButton");
             WaitFor(() => SavedQty(line) == 12, "the saved quantity");
             WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0, "the popup to close");
 
             popup = OpenQuantity(line);
             popup.FindByName<Entry>("QtyEntry").Text = "30";
             Tap(popup, "CancelButton");
+            popup.SendBackgroundClicked();
             WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0, "the popup to close");
             Assert.Equal(12, SavedQty(line));
 
