@@ -8,6 +8,7 @@ using Xamarin.Forms;
 
 using Debug = System.Diagnostics.Debug;
 using System.IO;
+using System.Globalization;
 
 namespace BelvaVan
 {
@@ -125,7 +126,7 @@ namespace BelvaVan
         {
             _lasterror = "";
             string dtestr = "";
-            if (shipdate != DateTime.MinValue) dtestr = shipdate.ToString("dd/MM/yy");
+            if (shipdate != DateTime.MinValue) dtestr = shipdate.ToString("dd/MM/yy", CultureInfo.InvariantCulture);
 
             List<OrderItem> items = GetItemsForOrderId(orderid);
 
@@ -145,7 +146,7 @@ namespace BelvaVan
                     // ship quantity updated on device
                     if( item.Qty != item.DownloadedShipQty )
                     {
-                        set = "`shpqty`='" + Convert.ToString( item.Qty ) + "'";
+                        set = "`shpqty`='" + Convert.ToString( item.Qty, CultureInfo.InvariantCulture ) + "'";
                     }
                     if (item.IsComplete && item.DownloadedShipDate == DateTime.MinValue)
                     {
@@ -157,7 +158,7 @@ namespace BelvaVan
                     {
                         if (set.Length > 0)
                             set += ",";
-                        set += "`notes`='" + EscapeSqlText(item.InternalNotes) + "'";
+                        set += "`internalnotes`='" + EscapeSqlText(item.InternalNotes) + "'";
                     }
 
                     if (!string.IsNullOrEmpty(set))
@@ -219,7 +220,7 @@ namespace BelvaVan
             _lasterror = "";
 
             string dtestr = "";
-            if (shipdate != DateTime.MinValue) dtestr = shipdate.ToString("dd/MM/yy");
+            if (shipdate != DateTime.MinValue) dtestr = shipdate.ToString("dd/MM/yy", CultureInfo.InvariantCulture);
 
             List<OrderItem> items = GetItemsForOrderId(orderid);
 
@@ -235,7 +236,7 @@ namespace BelvaVan
                 {
                     string sq = "0";
                     if (!String.IsNullOrEmpty(dtestr))
-                        sq = Convert.ToString(item.Qty);
+                        sq = Convert.ToString(item.Qty, CultureInfo.InvariantCulture);
                     string cmd = "UPDATE `ordtl1` SET `dteshp`='" + dtestr + "', `shpqty`=" + sq + " WHERE `linenumber`='" + item.Linenumber.ToString() + "';";
                     int ret = CPGlobals.CPServer.Sql(cmd);
                     if (ret < 0)

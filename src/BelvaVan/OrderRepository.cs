@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace BelvaVan
 {
@@ -340,9 +341,9 @@ namespace BelvaVan
 			String strShipDate = "";
 			if (shipdate != DateTime.MinValue)
 			{
-				// The server receives day/month/two-digit year here, e.g. 5 March 2024 becomes
-				// 05/03/24; a MinValue date is sent as an empty string.
-				strShipDate = shipdate.ToString("dd/MM/yy");
+				// The server receives day/month/two-digit year with slashes in every culture, e.g.
+				// 5 March 2024 becomes 05/03/24; a MinValue date is sent as an empty string.
+				strShipDate = shipdate.ToString("dd/MM/yy", CultureInfo.InvariantCulture);
 			}
 
 			String sql =

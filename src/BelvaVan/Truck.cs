@@ -319,6 +319,8 @@ namespace BelvaVan
             tCopy.StopLoadTime = this.StopLoadTime;
             tCopy.TruckCo = this.TruckCo;
             tCopy.Instructions = this.Instructions;
+            tCopy.Driver = this.Driver;
+            tCopy.Loader = this.Loader;
             tCopy.LoadNotes = this.LoadNotes;
             tCopy.ShipNotes = this.ShipNotes;
             tCopy.TruckState = this.TruckState;
@@ -346,6 +348,8 @@ namespace BelvaVan
             ArriveDate = DateTime.MinValue;
             TruckCo = "";
             Instructions = "";
+            Driver = "";
+            Loader = "";
             LoadNotes = "";
             ShipNotes = "";
 

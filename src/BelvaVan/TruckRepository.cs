@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace BelvaVan
 {
@@ -240,7 +241,7 @@ namespace BelvaVan
 				SaveElement(t);
 
 				// Only the time of day is sent for loaderstart; the date part is dropped.
-				String strstart = t.StartLoadTime.ToString("HH:mm:ss");
+				String strstart = t.StartLoadTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
 				String sql =
 					"UPDATE `truckm` SET `loaderstart`='" + strstart + "',`loader`='" + Repository.SqlQuote(t.Loader) + "' " +
 					"WHERE `trkno`='" + Repository.SqlQuote(t.TruckNo) + "';";
@@ -318,8 +319,8 @@ namespace BelvaVan
 				{
 					// The truck ship date goes out as two-digit year/month/day, unlike the
 					// day/month/year used for order ship dates; 5 March 2024 is 24/03/05.
-					strShipDate = t.ShipDate.ToString("yy/MM/dd");
-					strSTOP = t.ShipDate.ToString("HH:mm:ss");
+					strShipDate = t.ShipDate.ToString("yy/MM/dd", CultureInfo.InvariantCulture);
+					strSTOP = t.ShipDate.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
 				}
 
 				String sql =

@@ -57,6 +57,21 @@ namespace AppTests
             return Host.HeadlessPlatform.StartApp();
         }
 
+        /// <summary>Runs on as a phone set to that region does, until the result is disposed.</summary>
+        public static IDisposable UseRegion(string culture)
+        {
+            CultureInfo before = CultureInfo.CurrentCulture, defaultBefore = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo(culture);
+            return new Region(() => (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture) = (before, defaultBefore));
+        }
+
+        sealed class Region : IDisposable
+        {
+            readonly Action _restore;
+            public Region(Action restore) => _restore = restore;
+            public void Dispose() => _restore();
+        }
+
         /// <summary>What the loader types at the console dialog's questions, one line each.</summary>
         public static void Answer(string answers) => Console.SetIn(new StringReader(answers));
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using BelvaVan;
 using Xamarin.Forms;
@@ -85,6 +86,8 @@ namespace AppTests
             Assert.Equal(new TimeSpan(13, 30, 0), info.TheTruck.ArriveTime);
             Assert.Contains(info.PropertyList, p => p.Code == "Arrival Time" && p.DisplayName == info.TheTruck.ArriveTimeStr);
             Assert.Contains(info.PropertyList, p => p.Code == "Driver" && p.DisplayName == "Dan");
+            info.CancelChanges();
+            Assert.Equal(("Dan", StandInServer.User), (Local("T1").Driver, Local("T1").Loader));
         }
 
         [Theory]
@@ -124,11 +127,12 @@ namespace AppTests
 
             A2_TruckDetailPage page = OpenTruck(app, "T3");
             OpenTransactionBehindLicence(server);
-            Press(page, "GoShipIt", "y");
+            using (UseRegion("fi-FI"))
+                Press(page, "GoShipIt", "y");
             WaitFor(() => Local("T3").TruckState == TruckStates.LoadingMe, "the check-out");
             Assert.Contains("Do you want to check-out this truck?", Output);
             Assert.Equal(StandInServer.User, server.Scalar<string>("SELECT loader FROM truckm WHERE trkno = 'T3'"));
-            Assert.NotEqual("", server.Scalar<string>("SELECT loaderstart FROM truckm WHERE trkno = 'T3'"));
+            Assert.Matches("^[0-9]{2}:[0-9]{2}:[0-9]{2}$", server.Scalar<string>("SELECT loaderstart FROM truckm WHERE trkno = 'T3'"));
             Assert.Equal(StandInServer.User, Local("T3").Loader);
             Assert.NotEqual(DateTime.MinValue, Local("T3").StartLoadTime);
             WaitFor(() => ((A2_TruckDetailPageViewModel)page.BindingContext).BGColor == (Color)Application.Current.Resources["myTruckColor"], "the page to show it");
@@ -183,7 +187,7 @@ namespace AppTests
             App app = Start();
             Download(app, server);
             OrderItem widget = Line(11);
-            widget.Qty = 6;
+            widget.Qty = 6.5;
             widget.IsComplete = true;
             Repository.OrderItemDB.SaveOrderItem(widget);
 
@@ -199,13 +203,15 @@ namespace AppTests
             Assert.Equal("Left one", Line(11).InternalNotes);
 
             OpenTransactionBehindLicence(server);
+            using var region = UseRegion("fi-FI");
             Press(page, "GoUpload", "yes");
             WaitFor(() => Local("T1").TruckState == TruckStates.LoadingNone, "the check-in");
 
             Assert.Contains("Do you want to upload your changes and check-in the truck", Output);
-            Assert.Equal(6, server.Scalar<double>("SELECT shpqty FROM ordtl1 WHERE linenumber = 11"));
-            Assert.Equal("Left one", server.Scalar<string>("SELECT notes FROM ordtl1 WHERE linenumber = 11"));
-            Assert.Equal(DateTime.Today.ToString("dd/MM/yy"), server.Scalar<string>("SELECT dteshp FROM ordtl1 WHERE linenumber = 11"));
+            Assert.Equal(6.5, server.Scalar<double>("SELECT shpqty FROM ordtl1 WHERE linenumber = 11"));
+            Assert.Equal(("Note", "Left one"), (server.Scalar<string>("SELECT notes FROM ordtl1 WHERE linenumber = 11"),
+                server.Scalar<string>("SELECT internalnotes FROM ordtl1 WHERE linenumber = 11")));
+            Assert.Equal(DateTime.Today.ToString("dd/MM/yy", CultureInfo.InvariantCulture), server.Scalar<string>("SELECT dteshp FROM ordtl1 WHERE linenumber = 11"));
             Assert.Equal("", server.Scalar<string>("SELECT dteshp FROM ordtl1 WHERE linenumber = 21"));
             Assert.Equal("", server.Scalar<string>("SELECT loader FROM truckm WHERE trkno = 'T1'"));
             WaitFor(() => ((A2_TruckDetailPageViewModel)page.BindingContext).BGColor == Color.Default, "the page to show it");
@@ -238,15 +244,16 @@ namespace AppTests
             Download(app, server);
             A2_TruckDetailPage page = OpenTruck(app, "T1");
             OpenTransactionBehindLicence(server);
+            using var region = UseRegion("fi-FI");
             Press(page, "GoShipIt", "y");
             WaitFor(() => Local("T1").TruckState == TruckStates.CompleteLocked, "the truck to ship");
 
-            string today = DateTime.Today.ToString("dd/MM/yy");
+            string today = DateTime.Today.ToString("dd/MM/yy", CultureInfo.InvariantCulture);
             Assert.Equal(new[] { today, today }, new[] { "O1", "O2" }.Select(o => server.Scalar<string>("SELECT dteshp FROM orders WHERE orderno = ?", o)));
             Assert.Equal(new[] { today, today, today }, new[] { 11, 12, 21 }.Select(l => server.Scalar<string>("SELECT dteshp FROM ordtl1 WHERE linenumber = ?", l)));
             Assert.Equal(4, server.Scalar<double>("SELECT shpqty FROM ordtl1 WHERE linenumber = 11"));
-            Assert.Equal(DateTime.Today.ToString("yy/MM/dd"), server.Scalar<string>("SELECT shpdte FROM truckm WHERE trkno = 'T1'"));
-            Assert.NotEqual("", server.Scalar<string>("SELECT loaderend FROM truckm WHERE trkno = 'T1'"));
+            Assert.Equal(DateTime.Today.ToString("yy/MM/dd", CultureInfo.InvariantCulture), server.Scalar<string>("SELECT shpdte FROM truckm WHERE trkno = 'T1'"));
+            Assert.Matches("^[0-9]{2}:[0-9]{2}:[0-9]{2}$", server.Scalar<string>("SELECT loaderend FROM truckm WHERE trkno = 'T1'"));
 
             Tap(page, "BackButton");
             Truck shown = ((System.Collections.IEnumerable)TruckList(app).ItemsSource).Cast<DisplayGroup>().SelectMany(g => g).Single(t => t.TruckNo == "T1");
