@@ -212,13 +212,12 @@ namespace BelvaVan
                         Acr.UserDialogs.UserDialogs.Instance.Alert(errstring, "Error", null);
                     });
                 }
-                // StopTransaction runs only when the try block reaches its end; the early returns
-                // for a failed connection or a cancel leave the transaction as they found it.
-                CPGlobals.CPServer.StopTransaction();
             }
             finally
             {
-                // The loading dialog is disposed on every path, including the early returns above.
+                // The transaction is stopped and the loading dialog disposed on every path,
+                // including the early returns above and an exception.
+                CPGlobals.CPServer.StopTransaction();
                 progress.Dispose();
             }
             _cancelTokenSrc = null;
@@ -398,10 +397,10 @@ namespace BelvaVan
                         });
                     }
 				}
-				CPGlobals.CPServer.StopTransaction();
 			}
 			finally
 			{
+				CPGlobals.CPServer.StopTransaction();
 				progress.Dispose();
 			}
 			_cancelTokenSrc = null;

@@ -1,6 +1,7 @@
 // Stand-in for the Acr.UserDialogs package (not served): a console dialog. Alerts and questions
 // are written with their titles to standard output; a question reads its answer from standard
-// input, where "y" or "yes" is Yes and anything else, or no input, is No.
+// input, where "y" or "yes" is Yes and anything else, or no input, is No. A loading dialog's
+// cancel button is tapped only when a caller sets CancelNextLoading.
 using System;
 using System.Threading.Tasks;
 
@@ -16,6 +17,9 @@ namespace Acr.UserDialogs
         public static UserDialogs Instance { get; } = new UserDialogs();
 
         static readonly object locker = new object();
+
+        /// <summary>The next loading dialog is cancelled as soon as it shows, as by a tap on its cancel button.</summary>
+        public static bool CancelNextLoading;
 
         static void write(string title, string message)
         {
@@ -44,6 +48,11 @@ namespace Acr.UserDialogs
         {
             var dialog = new ProgressDialog();
             dialog.Title = title;
+            if (CancelNextLoading && onCancel != null)
+            {
+                CancelNextLoading = false;
+                onCancel();
+            }
             return dialog;
         }
 

@@ -287,6 +287,23 @@ namespace AppTests
             Assert.Equal(DateTime.Today.ToString("yy/MM/dd"), server.Scalar<string>("SELECT shpdte FROM truckm WHERE trkno = 'T1'"));
         }
 
+        [Fact]
+        public void UploadOrShip_CancelledOnTheLoadingDialog_StillEndsTheTransaction()
+        {
+            using var server = Yard();
+            App app = Start();
+            Download(app, server);
+            A2_TruckDetailPage page = OpenTruck(app, "T1");
+            foreach (string job in new[] { "GoUpload", "GoShipIt" })
+            {
+                OpenTransactionBehindLicence(server);
+                Acr.UserDialogs.UserDialogs.CancelNextLoading = true;
+                Press(page, job, "y");
+                Assert.False(Connection.Connected, job + " left the transaction's connection open.");
+            }
+            Assert.Contains("[Upload Canceled] Upload canceled. The truck has been marked as complete", Output);
+        }
+
         static A2a_TruckInfoPage OpenInfoWithPendingChange(App app, StandInServer server)
         {
             Truck truck = Local("T1");
