@@ -139,7 +139,9 @@ namespace BelvaVan
                 .ToList();
             foreach (CodeNamePair cnp in sorteddisplaylist)
             {
-                _displayList.Add(cnp);
+                // The hidden item stays out until ClearHidden or GetSelectedItem puts it back.
+                if (cnp != _hiddenvalue)
+                    _displayList.Add(cnp);
             }
         }
     }

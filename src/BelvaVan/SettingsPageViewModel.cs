@@ -436,7 +436,7 @@ namespace BelvaVan
             string str1 = System.Convert.ToString(_serverPort);
 
             // The string form of an int is never empty, and any value under 1000 is also under
-            // 6000, so the last check alone decides: 1433 fails, 6000 passes.
+            // 6000, so the last check alone decides: 1433 and 70000 fail, 6000 passes.
             if (string.IsNullOrEmpty(str1))
             {
                 _serverportvalid = false;
@@ -447,7 +447,7 @@ namespace BelvaVan
                 _serverportvalid = false;
                 return;
             }
-            if (_serverPort < 6000)
+            if (_serverPort < 6000 || _serverPort > 65535)
             {
                 _serverportvalid = false;
                 return;
