@@ -270,7 +270,7 @@ namespace NorviRio
 
             if (tcpClient == null || NStream == null)
             {
-                if (Host.Length == 0 || Port == 0 || Database.Length == 0 || Username.Length == 0 || HashedPassword.Length == 0)
+                if (!Initialized)
                 {
                     return "ERROR: Please configure settings. They are required to download data.";
                 }
@@ -333,7 +333,7 @@ namespace NorviRio
 
             if (tcpClient == null || NStream == null)
             {
-                if (Host.Length == 0 || Port == 0 || Database.Length == 0 || Username.Length == 0 || HashedPassword.Length == 0)
+                if (!Initialized)
                 {
                     rres.ErrorMessage = "RunReport: Please configure settings. They are required to download data.";
                     return rres;
@@ -418,7 +418,7 @@ namespace NorviRio
 
             if (tcpClient == null || NStream == null)
             {
-                if (Host.Length == 0 || Port == 0 || Database.Length == 0 || Username.Length == 0 || HashedPassword.Length == 0)
+                if (!Initialized)
                 {
                     pres.ErrorMessage = "RunProcess: Please configure settings. They are required to download data.";
                     return pres;
@@ -772,12 +772,19 @@ namespace NorviRio
             try
             {
                 nBytes = NStream.Read(r_buff, 0, r_buff.Length);
+                // TCP may deliver the header in pieces; read the rest of it before parsing.
+                int nMore = nBytes;
+                while (nMore > 0 && nBytes < r_buff.Length)
+                {
+                    nMore = NStream.Read(r_buff, nBytes, r_buff.Length - nBytes);
+                    nBytes += nMore;
+                }
             } catch (Exception e)
             {
                 ErrorMessage = "Receive: Execption thrown while reading header: " + e.Message;
                 return CP_EXCEPTION_THROWN;
             }
-            if (nBytes <= 0)
+            if (nBytes < r_buff.Length)
             {
                 ErrorMessage = "Receive: No packet header received.";
                 Return = CP_RECEIVED_ERROR_FROM_SERVER;

@@ -124,7 +124,8 @@ namespace NorviRio
 					}
 
 					ArrayList columns = new ArrayList();
-					FieldValues = new System.Data.DataTable("ReportOutput");
+					// The server's numbers and dates read the same in every culture.
+					FieldValues = new System.Data.DataTable("ReportOutput") { Locale = System.Globalization.CultureInfo.InvariantCulture };
 					for (i = 0; i < FieldCount; ++i)
 					{
 						FieldInfo col = new FieldInfo();
@@ -363,7 +364,7 @@ namespace NorviRio
 
 				// An empty type or "STRING" (any case) keeps ftString. For strings, size is parsed
 				// as a short, and a label is used only when a size is given. A size that is not a
-				// number throws and is caught below.
+				// number throws and is caught below, which fails the field.
 				if (ft == "" || (string.Compare(ft, "STRING", true) == 0))
 				{
 					if (size.Length != 0)
@@ -408,6 +409,7 @@ namespace NorviRio
 			{
 				ErrorMessage = "GetField: Exception thrown while parsing: " + ex.Message;
 				cputilities.Log(ErrorMessage);
+				fi.fieldname = "";
 			}
 
 			return fi;
@@ -597,8 +599,9 @@ namespace NorviRio
 					ctable.FieldNames = new string[ctable.FieldCount];
 
 					// Field types, names and an empty DataTable exist before the error check. A
-					// caller that gets an error still sees arrays of the right length.
-					ctable.FieldValues = new System.Data.DataTable("ReportOutput");
+					// caller that gets an error still sees arrays of the right length. The
+					// server's numbers and dates read the same in every culture.
+					ctable.FieldValues = new System.Data.DataTable("ReportOutput") { Locale = System.Globalization.CultureInfo.InvariantCulture };
 					if (ErrorMessage.Length > 0)
 					{
 						cputilities.Log(ErrorMessage);

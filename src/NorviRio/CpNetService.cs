@@ -781,8 +781,8 @@ namespace NorviRio
         }
 
         /// <summary>
-        /// If already connected, returns true without setting _transaction, so later Disconnect
-        /// calls still close the connection.
+        /// If already connected, returns true at once; the connection is kept open until
+        /// StopTransaction either way.
         /// </summary>
         public bool StartTransaction(string caller = "unknown")
         {
@@ -791,6 +791,7 @@ namespace NorviRio
 
             if (_cpconnection != null && _cpconnection.Connected)
             {
+                _transaction = true;
                 return true;
             }
 

@@ -56,6 +56,8 @@ namespace NorviRio
 
 		public void add_string( String value)
 		{
+            // A null string goes out as an empty one, so the fields after it stay in place.
+            value = value ?? "";
             try
             {
                 byte[] bytes = System.Text.Encoding.ASCII.GetBytes(value);

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using BelvaVan;
 using NorviRio;
 using Xamarin.Essentials;
@@ -115,6 +118,7 @@ namespace AppTests
         {
             using var server = Loaded();
             CPConnection connection = Open(server);
+            using var region = UseRegion("de-DE");
 
             CP_RESULT lines = connection.Query("SELECT product, linenumber, curqty, dteshp FROM ordtl1");
             Assert.Equal("", lines.ErrorMessage);
@@ -132,7 +136,7 @@ namespace AppTests
             Assert.Equal("", report.ErrorMessage);
             Assert.Equal(new[] { "trucks", "drops", "orderitems" }, report.TableList.Select(t => t.TableName));
             Assert.Equal("bob", report.GetTable("trucks").FieldValues.Rows[0]["loader"]);
-            Assert.Equal("T1", report.GetTable("orderitems").FieldValues.Rows[0]["trkno"]);
+            Assert.Equal(("T1", 12.5), ((string)report.GetTable("orderitems").FieldValues.Rows[0]["trkno"], (double)report.GetTable("orderitems").FieldValues.Rows[0]["curqty"]));
 
             string licence = connection.RunShortReport("cl", "mob_getlicense", "", new Dictionary<string, string> { ["DEVICEID"] = "x" });
             Assert.False(new[] { "Success", "Pre-Registered", "Device not found -- adding" }.Any(licence.StartsWith), licence);
@@ -180,6 +184,49 @@ namespace AppTests
             error = "";
             Assert.Equal(-4, connection.ReConnect(ref error));
             Assert.Equal("Unknown database 'other'.", error);
+
+            // Unset or reset settings are named, not a crash.
+            Assert.Equal("RunReport: Please configure settings. They are required to download data.",
+                new CPConnection().RunReport("cl", "mob_gettrucks", "", new Dictionary<string, string>()).ErrorMessage);
+            connection.Reset();
+            Assert.Equal("RunProcess: Please configure settings. They are required to download data.", connection.RunProcess("true").ErrorMessage);
+        }
+
+        /// <summary>
+        /// A port that passes the app's bytes to the server, and gives each of the server's
+        /// answers back in two pieces, the first of two bytes, as a slow network may.
+        /// </summary>
+        static int Trickle(StandInServer server)
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using TcpClient app = listener.AcceptTcpClient(), upstream = new TcpClient("127.0.0.1", server.Port);
+                listener.Stop();
+                app.NoDelay = true;
+                Task.Run(() => app.GetStream().CopyTo(upstream.GetStream()));
+                var buffer = new byte[65536];
+                for (int n; (n = upstream.GetStream().Read(buffer, 0, buffer.Length)) > 0;)
+                {
+                    app.GetStream().Write(buffer, 0, Math.Min(2, n));
+                    Thread.Sleep(20);
+                    app.GetStream().Write(buffer, Math.Min(2, n), n - Math.Min(2, n));
+                }
+            });
+            return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void Receive_AnAnswerWhoseHeaderArrivesInPiecesReadsTheSame()
+        {
+            using var server = Loaded();
+            var connection = new CPConnection();
+            connection.Initialize("127.0.0.1", Trickle(server), StandInServer.Database, StandInServer.User, StandInServer.Password);
+            string error = "";
+            Assert.Equal(0, connection.ReConnect(ref error));
+            Assert.Equal("Widget", connection.Query("SELECT product FROM ordtl1").FieldValues.Rows[0]["product"]);
+            connection.Disconnect();
         }
 
         static PacketParser Parser(string text) => new PacketParser(Encoding.ASCII.GetBytes(text).ToList());
