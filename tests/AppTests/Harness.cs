@@ -57,7 +57,7 @@ namespace AppTests
             return Host.HeadlessPlatform.StartApp();
         }
 
-        /// <summary>Runs on as a phone set to that region does, until the result is disposed.</summary>
+        /// <summary>What follows runs as on a phone set to that region, until the result is disposed.</summary>
         public static IDisposable UseRegion(string culture)
         {
             CultureInfo before = CultureInfo.CurrentCulture, defaultBefore = CultureInfo.DefaultThreadCurrentCulture;
