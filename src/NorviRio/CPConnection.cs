@@ -385,7 +385,7 @@ namespace NorviRio
             {
                 if (ErrorMessage.Length == 0)
                 {
-                    if (Return == -4)
+                    if (Return == CP_RECEIVED_ERROR_FROM_SERVER)
                     {
                         rres.ErrorMessage = pp.ParseError();
                     }
@@ -457,7 +457,7 @@ namespace NorviRio
             {
                 if (ErrorMessage.Length == 0)
                 {
-                    if (Return == -4)
+                    if (Return == CP_RECEIVED_ERROR_FROM_SERVER)
                     {
                         pres.ErrorMessage = pp.ParseError();
                     }
@@ -473,7 +473,7 @@ namespace NorviRio
                 return pres;
             }
 
-            int err_msg = pres.GetProcessResult(pp);
+            pres.GetProcessResult(pp);
             return pres;
         }
 
@@ -535,8 +535,7 @@ namespace NorviRio
 		public byte[] GenerateMD5(string str)
 		{
 			MD5CryptoServiceProvider	x = new MD5CryptoServiceProvider();
-			string				aStr = str;
-			byte[]				bytes = Encoding.ASCII.GetBytes(aStr);
+			byte[]				bytes = Encoding.ASCII.GetBytes(str);
 
 			bytes = x.ComputeHash(bytes);
 
@@ -587,7 +586,7 @@ namespace NorviRio
             } catch (Exception e)
             {
                 error_msg = "ReConnect: Exception thrown by BeginConnect. Unable to connect to sever: " + e.Message;
-                return -23;
+                return CP_EXCEPTION_THROWN;
             }
 
             if (!success || !tcpClient.Connected)
@@ -611,7 +610,7 @@ namespace NorviRio
             } catch (Exception e)
             {
                 error_msg = "ReConnect: Exception thrown by tcpClient.GetStream(). Unable to connect to sever: " + e.Message;
-                return -23;
+                return CP_EXCEPTION_THROWN;
             }
             tcpClient.ReceiveTimeout = _shortTimeout;
 
@@ -641,7 +640,7 @@ namespace NorviRio
             } catch (Exception e)
             {
                 error_msg = "ReConnect: Exception thrown when attempting to send data: " + e.Message;
-                return -23;
+                return CP_EXCEPTION_THROWN;
             }
             if (send_return != 0)
             {
@@ -655,7 +654,7 @@ namespace NorviRio
                 send_return = Receive(rbuffer);
             } catch (Exception e) {
                 error_msg = "ReConnect: Exception thrown when attempting to retrieve data: " + e.Message;
-                return -23;
+                return CP_EXCEPTION_THROWN;
             }
 
             PacketParser pp = null;
@@ -665,7 +664,7 @@ namespace NorviRio
             } catch (Exception e)
             {
                 error_msg = "ReConnect: Exception thrown when attempting to load parser with retrieved data: " + e.Message;
-                return -23;
+                return CP_EXCEPTION_THROWN;
             }
 
             if (send_return != 0)
@@ -747,7 +746,7 @@ namespace NorviRio
                 }
                 catch
                 {
-                    Return = -23;
+                    Return = CP_EXCEPTION_THROWN;
                 }
             }
 

@@ -14,7 +14,7 @@ namespace NorviRio
 
         public static double StringToDouble(string fromstring)
         {
-            if (fromstring == null || fromstring.Length == 0) return (double)0.00;
+            if (fromstring == null || fromstring.Length == 0) return 0;
             return Convert.ToDouble(fromstring);
         }
 

@@ -50,8 +50,7 @@ namespace NorviRio
 		{
 			try
 			{
-				int index = Array.FindIndex(FieldNames, w => w == fieldname);
-				return index;
+				return Array.FindIndex(FieldNames, w => w == fieldname);
 			}
 			catch (Exception ex)
 			{

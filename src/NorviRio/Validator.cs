@@ -26,8 +26,7 @@ namespace NorviRio
         /// </summary>
         public static bool EmailIsValid(string emailAddress)
         {
-            bool isValid = ValidEmailRegex.IsMatch(emailAddress);
-            return isValid;
+            return ValidEmailRegex.IsMatch(emailAddress);
         }
 
     }
