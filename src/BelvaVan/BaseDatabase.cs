@@ -39,7 +39,7 @@ namespace BelvaVan
                 if (item.Id >= 0)
                 {
                     Update(item);
-                    return Convert.ToInt32(item.Id);
+                    return item.Id;
                 }
                 else
                     return Insert(item);

@@ -25,12 +25,6 @@ namespace BelvaVan
             get { return _lasterror; }
         }
 
-        private static string EscapeSqlText(string value)
-        {
-            if (value == null) return null;
-            return value.Replace("\\", "\\\\").Replace("'", "''");
-        }
-
         public bool Contains(int lineno)
         {
             lock (locker)
@@ -92,8 +86,7 @@ namespace BelvaVan
         {
             lock (locker)
             {
-                List<OrderItem> oitems = Table<OrderItem>().Where(x => x.OrderId == orderid).ToList();
-                return oitems;
+                return Table<OrderItem>().Where(x => x.OrderId == orderid).ToList();
             }
         }
 
@@ -135,7 +128,6 @@ namespace BelvaVan
                 // line number of 0 is a new line that wasnt on servert
                 if (item.Linenumber <= 0)
                 {
-                    Order o = Repository.OrderDB.GetOrder(orderid);
                     _lasterror = "UploadChangesForOrder: Invalid linenumber for product.";
                     return (-item.Id);
                 }
@@ -158,7 +150,7 @@ namespace BelvaVan
                     {
                         if (set.Length > 0)
                             set += ",";
-                        set += "`internalnotes`='" + EscapeSqlText(item.InternalNotes) + "'";
+                        set += "`internalnotes`='" + Repository.SqlQuote(item.InternalNotes) + "'";
                     }
 
                     if (!string.IsNullOrEmpty(set))
@@ -197,7 +189,7 @@ namespace BelvaVan
 
             try
             {
-                string cmd = "UPDATE `ordtl1` SET `notes`='" + EscapeSqlText(oi.Notes) + "' WHERE `linenumber`='" + oi.Linenumber.ToString() + "';";
+                string cmd = "UPDATE `ordtl1` SET `notes`='" + Repository.SqlQuote(oi.Notes) + "' WHERE `linenumber`='" + oi.Linenumber.ToString() + "';";
                 int ret = CPGlobals.CPServer.Sql(cmd);
                 if (ret != 1)
                 {
@@ -263,8 +255,7 @@ namespace BelvaVan
         public List<OrderItem> GetAllOrderItems()
         {
             List < OrderItem > items = GetElements<OrderItem>() as List<OrderItem>;
-            List < OrderItem > sortedItems = items.OrderBy(x => x.Product).ToList();
-            return sortedItems;
+            return items.OrderBy(x => x.Product).ToList();
         }
 
         public int ParseOrderItems(NorviRio.CP_RESULT result)

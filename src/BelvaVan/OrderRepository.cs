@@ -55,8 +55,7 @@ namespace BelvaVan
 		{
 			lock (locker)
 			{
-				var o = Table<Order>().FirstOrDefault(x => x.Id == ordid);
-				return o;
+				return Table<Order>().FirstOrDefault(x => x.Id == ordid);
 			}
 		}
 
@@ -64,8 +63,7 @@ namespace BelvaVan
 		{
 			lock (locker)
 			{
-				var o = Table<Order>().FirstOrDefault(x => x.Orderno == orderno);
-				return o;
+				return Table<Order>().FirstOrDefault(x => x.Orderno == orderno);
 			}
 		}
 
@@ -73,23 +71,20 @@ namespace BelvaVan
 		{
 			lock (locker)
 			{
-				var o = Table<Order>().Where(i => i.TruckId == truckid).ToList();
-				return o;
+				return Table<Order>().Where(i => i.TruckId == truckid).ToList();
 			}
 		}
 
 		public List<Order> GetAllOrders()
 		{
-			var combined = GetElements<Order>().ToList();
-			return combined;
+			return GetElements<Order>().ToList();
 		}
 
 		public int Count()
 		{
 			lock (locker)
 			{
-				var combined = GetElements<Order>().ToList();
-				return combined.Count;
+				return GetElements<Order>().ToList().Count;
 			}
 		}
 

@@ -29,18 +29,16 @@ namespace BelvaVan
  
 		}
 
-		public Truck GetTruck(int custID)
+		public Truck GetTruck(int truckId)
 		{
-			Truck cus = GetElement<Truck>(custID);
-			return cus;
+			return GetElement<Truck>(truckId);
 		}
 
 		public Truck FindTruck(string trkno)
 		{
 			lock (locker)
 			{
-				var o = Table<Truck>().FirstOrDefault(x => x.TruckNo == trkno);
-				return o;
+				return Table<Truck>().FirstOrDefault(x => x.TruckNo == trkno);
 			}
 		}
 
@@ -57,8 +55,7 @@ namespace BelvaVan
 
 		public int Count()
 		{
-			var combined = GetElements<Truck>().ToList();
-			return combined.Count;
+			return GetElements<Truck>().ToList().Count;
 		}
 
 		public void Clear()
@@ -79,8 +76,7 @@ namespace BelvaVan
 							  orderby (i.SchedDate)
 							  select i;
 
-				List<Truck> alltrucks = combined.ToList();
-				return alltrucks;
+				return combined.ToList();
 			}
 		}
 
@@ -607,7 +603,7 @@ namespace BelvaVan
 						t.Loader = (string)dr[colLoader];
 						setTruckState(t);
 
-						int r = SaveElement(t);
+						SaveElement(t);
 
 					}
 				}
