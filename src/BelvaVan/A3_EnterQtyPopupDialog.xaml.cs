@@ -28,11 +28,7 @@ namespace BelvaVan
 		// callers off the UI thread; a UI event handler awaits GetNewQuantityAsync instead.
 		public static string GetNewQuantity(string defvalue)
 		{
-			string ret = defvalue;
-
-			ret = Device.InvokeOnMainThreadAsync(() => GetNewQuantityAsync(defvalue)).Result;
-
-			return ret;
+			return Device.InvokeOnMainThreadAsync(() => GetNewQuantityAsync(defvalue)).Result;
 		}
 
 		public static async Task<string> GetNewQuantityAsync(string defvalue)

@@ -42,10 +42,8 @@ namespace BelvaVan
                 {
                     return "";
                 }
-                string str;
                 // For example, a LoadOrder of 42 gives "Load #42".
-                str = "Load #" + System.Convert.ToString(_order.LoadOrder);
-                return str;
+                return "Load #" + System.Convert.ToString(_order.LoadOrder);
             }
         }
 

@@ -288,8 +288,7 @@ namespace BelvaVan
             if (this.BindingContext != null)
             {
                 CellItem = (OrderItem)this.BindingContext;
-                Xamarin.Forms.View CellView = BuildCell();
-                View = CellView;
+                View = BuildCell();
             }
         }
 
@@ -299,7 +298,7 @@ namespace BelvaVan
         /// </summary>
         async void GetQty(object sender, EventArgs e)
         {
-            int x = await GetQtyWrapper().ConfigureAwait(false);
+            await GetQtyWrapper().ConfigureAwait(false);
         }
 
         /// <summary>
@@ -311,15 +310,11 @@ namespace BelvaVan
             // Display Pop up to get a new quantity from the user and save it in the 
             // database.
 
-            string DummyStr;
-
             string InputStr = await A3_EnterQtyPopupDialog.GetNewQuantityAsync(CellItem.QtyStr);
-
-            DummyStr = InputStr;
 
             // An empty or null reply from the popup sets the quantity to zero and saves, even if
             // it was already zero.
-            if (string.IsNullOrEmpty(DummyStr))
+            if (string.IsNullOrEmpty(InputStr))
             {
                  CellItem.Qty = 0;
                 Repository.OrderItemDB.SaveOrderItem(CellItem);
@@ -328,14 +323,14 @@ namespace BelvaVan
             {
                 // Text identical to the current QtyStr is treated as no change and nothing is
                 // saved.
-                if (DummyStr != CellItem.QtyStr)
+                if (InputStr != CellItem.QtyStr)
                 {
-                    // Starting from the current quantity means a failed conversion leaves DummyQty
+                    // Starting from the current quantity means a failed conversion leaves InputQty
                     // unchanged, so the check below skips the save after the alert.
-                    double DummyQty = CellItem.Qty;
+                    double InputQty = CellItem.Qty;
                     try
                     {
-                        DummyQty = Convert.ToDouble(DummyStr);
+                        InputQty = Convert.ToDouble(InputStr);
                     }
                    
                     catch
@@ -345,9 +340,9 @@ namespace BelvaVan
 
                     // Text that differs from QtyStr but parses to the same number, such as "5.0"
                     // against "5", is not saved again.
-                    if (DummyQty != CellItem.Qty)
+                    if (InputQty != CellItem.Qty)
                     {
-                        CellItem.Qty = DummyQty;
+                        CellItem.Qty = InputQty;
                         Repository.OrderItemDB.SaveOrderItem(CellItem);
                     }
 

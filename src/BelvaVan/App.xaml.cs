@@ -1,5 +1,3 @@
-using Android.Content;
-using Android.Content.Res;
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -88,9 +86,9 @@ namespace BelvaVan
 
                 // Each unbox must match its XAML type: LgRowHeight is x:Int16, and unboxing it as
                 // double would throw InvalidCastException. LgRowHeight 75 becomes 90.
-                short annualRowHeight = (short)Application.Current.Resources["LgRowHeight"];
-                short biggerAnnualRowHeight = Convert.ToInt16(annualRowHeight * 1.2);
-                Application.Current.Resources["LgRowHeight"] = biggerAnnualRowHeight;
+                short lgRowHeight = (short)Application.Current.Resources["LgRowHeight"];
+                short biggerLgRowHeight = Convert.ToInt16(lgRowHeight * 1.2);
+                Application.Current.Resources["LgRowHeight"] = biggerLgRowHeight;
 
                 CPGlobals.DisplayType = "Large";
             }
@@ -100,7 +98,6 @@ namespace BelvaVan
             }
 
             Repository.DBLocation = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            var fontscale = global::Android.Content.Res.Resources.System.Configuration.FontScale;
         }
 
     }

@@ -16,9 +16,7 @@ namespace BelvaVan
             {
                 // The unboxing cast only accepts a boxed double; an int, a string or null ends up
                 // in the catch and is rethrown with the value in the message.
-                var val = (double)value;
-                GridLength returnval = new GridLength(val);
-                return returnval;
+                return new GridLength((double)value);
             }
             catch
             {
@@ -44,9 +42,7 @@ namespace BelvaVan
         {
             try
             {
-                var val = (double)value;
-                GridLength returnval = new GridLength(val);
-                return returnval;
+                return new GridLength((double)value);
             }
             catch
             {

@@ -15,7 +15,7 @@ namespace BelvaVan
             defaultBindingMode: BindingMode.TwoWay,
             validateValue: null,
             declaringType: typeof(ExtendedEntryField),
-            propertyChanged: VerticalTextAlignmenPropertyChanged);
+            propertyChanged: VerticalTextAlignmentPropertyChanged);
 
         public string VerticalTextAlignment
         {
@@ -30,7 +30,7 @@ namespace BelvaVan
         /// Runs after each change of VerticalTextAlignment, and bindable is the ExtendedEntryField
         /// whose value changed.
         /// </summary>
-        private static void VerticalTextAlignmenPropertyChanged(BindableObject bindable, object oldValue, object newValue)
+        private static void VerticalTextAlignmentPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
             ExtendedEntryField entry = (ExtendedEntryField)bindable;
         }

@@ -181,11 +181,9 @@ namespace BelvaVan
             {
                 if (ArriveTime == TimeSpan.Zero)
                     return "";
-                string s;
                 DateTime dt = new DateTime();
                 dt = dt.Add(ArriveTime);
-                s = dt.ToShortTimeString();
-                return s;
+                return dt.ToShortTimeString();
             }
         }
 
@@ -223,9 +221,7 @@ namespace BelvaVan
             {
                 if (StartLoadTime == DateTime.MinValue)
                     return "";
-                string s = StartLoadTime.ToShortTimeString();
-
-                return s;
+                return StartLoadTime.ToShortTimeString();
             }
         }
         public string StopLoadTimeStr
@@ -234,9 +230,7 @@ namespace BelvaVan
             {
                 if (StopLoadTime == DateTime.MinValue)
                     return "";
-                string s = StopLoadTime.ToShortTimeString();
-
-                return s;
+                return StopLoadTime.ToShortTimeString();
             }
         }
 

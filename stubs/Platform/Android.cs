@@ -1,6 +1,6 @@
 // Stand-in for the Android platform API that the app calls (Mono.Android is not served off the
 // phone). A device is not rebuilt here: sound calls play nothing, and the values are those of a
-// phone that reports no serial number and the default font scale.
+// phone that reports no serial number.
 namespace Android
 {
     public static class Resource
@@ -71,21 +71,6 @@ namespace Android.App
         {
             return id == Android.Resource.Id.Content ? _content as T : null;
         }
-    }
-}
-
-namespace Android.Content.Res
-{
-    public class Configuration
-    {
-        public float FontScale { get; set; } = 1.0f;
-    }
-
-    public class Resources
-    {
-        public static Resources System { get; } = new Resources();
-
-        public Configuration Configuration { get; } = new Configuration();
     }
 }
 
