@@ -23,8 +23,6 @@ namespace BelvaVan
                 Spacing = 0
             };
 
-            //  2 - header info
-
             Grid BannerGrid = new Grid()
             {
                 RowSpacing = 0,

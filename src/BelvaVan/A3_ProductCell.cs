@@ -5,7 +5,7 @@ using Xamarin.Forms;
 
 namespace BelvaVan
 {
-    public class A3_ProductCell : ViewCell  // Version 3.0
+    public class A3_ProductCell : ViewCell
     {
         // VARIABLES
 
@@ -38,7 +38,7 @@ namespace BelvaVan
 
         // CONSTRUCTOR
 
-        public A3_ProductCell() // Version 3.0
+        public A3_ProductCell()
         {
             NotesLabel = null;
             IntNotesEntry = null;
@@ -46,7 +46,7 @@ namespace BelvaVan
 
         // METHODS
 
-        private Xamarin.Forms.View BuildCell() // Version 3.0
+        private Xamarin.Forms.View BuildCell()
         {
             // Build Product Label
 
@@ -278,7 +278,7 @@ namespace BelvaVan
         /// switch and check mark and the presence of the notes rows depend on the item's IsLocked
         /// and note values at that moment; a null context leaves the previous view in place.
         /// </summary>
-        protected override void OnBindingContextChanged() // Version 3.0
+        protected override void OnBindingContextChanged()
         {
             // Get current data available from the binding context (an instance of our OrderItem object).
             // Build and populate the cell using the user's data.  Display the cell.
@@ -305,7 +305,7 @@ namespace BelvaVan
         /// Shows the quantity popup seeded with the current QtyStr and saves a changed value.
         /// Always returns 0.
         /// </summary>
-        async Task<int> GetQtyWrapper() // Version 3.0
+        async Task<int> GetQtyWrapper()
         {
             // Display Pop up to get a new quantity from the user and save it in the 
             // database.
