@@ -397,12 +397,12 @@ namespace BelvaVan
             // mmm.mmm.mmm.mmm
             // there should be 3 periods 
 
-            string[] vec1 = _serverAddress.Split('.');
+            string[] parts = _serverAddress.Split('.');
 
             // The four-part check runs before TryParse because TryParse also accepts shorter IPv4
             // forms and IPv6 text; requiring four dot-separated parts limits this to dotted quads.
             // A host name such as "dbserver" fails here.
-            if (vec1.Length != 4)
+            if (parts.Length != 4)
             {
                 _serveraddrvalid = false;
                 return;
@@ -412,9 +412,9 @@ namespace BelvaVan
             // we'll go with the system function to see if it is correct 
 
             System.Net.IPAddress ip;
-            Boolean b = System.Net.IPAddress.TryParse(_serverAddress, out ip);
+            Boolean parsed = System.Net.IPAddress.TryParse(_serverAddress, out ip);
 
-            if (!b)
+            if (!parsed)
             {
                 _serveraddrvalid = false;
                 return;
@@ -433,16 +433,16 @@ namespace BelvaVan
 
             // making smallest port 6000 
 
-            string str1 = System.Convert.ToString(_serverPort);
+            string portstr = System.Convert.ToString(_serverPort);
 
             // The string form of an int is never empty, and any value under 1000 is also under
             // 6000, so the last check alone decides: 1433 and 70000 fail, 6000 passes.
-            if (string.IsNullOrEmpty(str1))
+            if (string.IsNullOrEmpty(portstr))
             {
                 _serverportvalid = false;
                 return;
             }
-            if (str1.Length < 4)
+            if (portstr.Length < 4)
             {
                 _serverportvalid = false;
                 return;

@@ -140,10 +140,10 @@ namespace BelvaVan
 			{
 				// State moves only between LoadingMe and CompleteNeedsUpload, so it follows orders
 				// being completed or reopened; other states are left untouched.
-				bool b = Repository.OrderDB.IsTruckComplete(trkid);
+				bool ordersdone = Repository.OrderDB.IsTruckComplete(trkid);
 				if (trk.TruckState == TruckStates.LoadingMe)
 				{
-					if (b)
+					if (ordersdone)
 					{
 						trk.IsComplete = true;
 						trk.TruckState = TruckStates.CompleteNeedsUpload;
@@ -152,7 +152,7 @@ namespace BelvaVan
 				}
 				else if (trk.TruckState == TruckStates.CompleteNeedsUpload)
 				{
-					if (!b)
+					if (!ordersdone)
 					{
 						trk.IsComplete = false;
 						trk.TruckState = TruckStates.LoadingMe;
